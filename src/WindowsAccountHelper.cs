@@ -1,0 +1,27 @@
+using System.Security.Principal;
+
+namespace Evritra.Voice.Addin
+{
+    internal class WindowsAccountHelper
+    {
+        /// <summary>
+        /// Check if current process is run as administrator
+        /// </summary>
+        /// <returns></returns>
+        public static bool IsAdministrator()
+        {
+            WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
+            // Besides the built-in Administrators role, 0x200 is also checked as a role RID.
+            return principal.IsInRole(WindowsBuiltInRole.Administrator) || principal.IsInRole(0x200);
+        }
+
+        /// <summary>
+        /// Check if current process is run as SYSTEM
+        /// </summary>
+        /// <returns></returns>
+        public static bool IsSystem()
+        {
+            return WindowsIdentity.GetCurrent().IsSystem;
+        }
+    }
+}
