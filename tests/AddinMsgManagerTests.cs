@@ -134,8 +134,12 @@ namespace Evritra.Voice.Addin.Tests
         {
             Assert.Contains("No addinName found", SendFromThisProcess("{\"Msg\":\"Connect\",\"Command\":\"Connect_Register\",\"Content\":\"{}\"}"));
             Assert.Contains("Unsubscribe addin Other", SendFromThisProcess(AddinClient.RegisterMessage("Other")));
-            // The test host's own program carries no signature
-            Assert.Contains("Untrusted addin Echo", SendFromThisProcess(AddinClient.RegisterMessage("Echo")));
+            using (var unsigned = new ClientProcess(TestSupport.CopyClient(), "Echo"))
+            {
+                Assert.Contains("Untrusted addin Echo", unsigned.NextLine());
+                Assert.Equal("closed", unsigned.NextLine());
+                Assert.Equal("ClientLogout ", NextEvent());
+            }
             Assert.Null(SendFromThisProcess("{\"Msg\":\"Note\",\"Command\":\"Hello\"}"));
             Assert.False(_manager.IsAddinRegistered("Echo"));
         }

@@ -163,6 +163,11 @@ namespace Evritra.Voice.AddinMessage
                     Logger.Instance.Info(ClassName, nameof(Listen), "Client connected: " + ctx.Client);
                     lock (_clients)
                     {
+                        if (_run != run)
+                        {
+                            pipe.Dispose();
+                            return;
+                        }
                         _clients.Add(ctx);
                     }
                     new Thread(() => Receive(ctx)) { IsBackground = true }.Start();
