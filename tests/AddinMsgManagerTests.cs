@@ -34,16 +34,16 @@ namespace Evritra.Voice.Addin.Tests
         /// <summary>
         /// Starts the trusted test add-in and waits for its registration.
         /// </summary>
-        private ClientProcess Register(string addinName = "Echo")
+        private ClientProcess Register()
         {
-            var client = new ClientProcess(TestSupport.TrustedClient, addinName);
+            var client = new ClientProcess(TestSupport.TrustedClient, "Echo");
             Assert.Equal("1 1 {\"Result\":true,\"ErrorMsg\":\"Addin: Echo Register succeed.\"}", client.NextLine());
             Assert.Equal("ClientLogin Echo", NextEvent());
             return client;
         }
 
         /// <summary>
-        /// Sends one message from this (unsigned) test process; returns the reply, or null, and
+        /// Sends one message from this test process; returns the reply, or null, and
         /// checks that the host then closed the pipe and logged the connection out.
         /// </summary>
         private string SendFromThisProcess(string message)
