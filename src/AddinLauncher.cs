@@ -166,8 +166,24 @@ namespace Evritra.Voice.Addin
                 return false;
             }
 
-            // Process by name
-            var processInstance = Process.GetProcessesByName(processName)?.FirstOrDefault(p => p.MainModule.FileName == appExe);
+            // Process by name; paths match in any case, and a process whose main module can't be
+            // read (another user's or session's) is not this instance
+            var processes = Process.GetProcessesByName(processName);
+            var processInstance = processes?.FirstOrDefault(p =>
+            {
+                try
+                {
+                    return string.Equals(p.MainModule.FileName, appExe, StringComparison.InvariantCultureIgnoreCase);
+                }
+                catch (Exception)
+                {
+                    return false;
+                }
+            });
+            foreach (var process in processes)
+            {
+                process.Dispose();
+            }
 
             // Yes if found an instance
             return processInstance != null;

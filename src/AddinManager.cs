@@ -211,11 +211,10 @@ namespace Evritra.Voice.Addin
                         var exist = AllAddins?.FirstOrDefault(i => string.Equals(i.Name, addin.Name, StringComparison.InvariantCultureIgnoreCase));
                         if (exist != null)
                         {
-                            // Compare versions
-                            Version curVersion = new Version(exist.Version);
-                            // new Version throws on a version text that is not numeric, and that
-                            // exception escapes to the install task.
-                            Version newVersion = new Version(addin.Version);
+                            // Compare versions; a version text that is not numeric counts as
+                            // the lowest version.
+                            Version curVersion = Version.TryParse(exist.Version, out Version cur) ? cur : new Version();
+                            Version newVersion = Version.TryParse(addin.Version, out Version add) ? add : new Version();
                             if (newVersion > curVersion)
                             {
                                 Logger.Instance.Info(ClassName, nameof(DetectInstalledAddins), "Remove exist Addin: '" + exist.Name + " " + exist.Version + "', then add new addin '" + addin.Version + "'.");
@@ -267,12 +266,19 @@ namespace Evritra.Voice.Addin
                                             // Only processes whose main module path matches this
                                             // add-in's exe are killed, so unrelated processes
                                             // sharing the name are left alone; elevated apps are
-                                            // skipped.
-                                            if (process.MainModule != null && string.Equals(appExe, process.MainModule.FileName, StringComparison.InvariantCultureIgnoreCase))
+                                            // skipped. One that can't be read is skipped too.
+                                            try
                                             {
-                                                // Try to kill
-                                                process.Kill();
-                                                process.WaitForExit();
+                                                if (process.MainModule != null && string.Equals(appExe, process.MainModule.FileName, StringComparison.InvariantCultureIgnoreCase))
+                                                {
+                                                    // Try to kill
+                                                    process.Kill();
+                                                    process.WaitForExit();
+                                                }
+                                            }
+                                            catch (Exception e)
+                                            {
+                                                Logger.Instance.Error(ClassName, nameof(TryKillAllAddinsProcesses), "Exception=" + e.Message);
                                             }
                                         }
                                     }
@@ -301,9 +307,12 @@ namespace Evritra.Voice.Addin
                 return null;
             }
 
-            // Get first addin
-            var addin = AllAddins?.FirstOrDefault(i => string.Equals(i.Name, addinName, StringComparison.InvariantCultureIgnoreCase)); 
-            return addin;
+            // Get first addin; the lock keeps the install task from changing the list meanwhile
+            lock (AllAddins)
+            {
+                var addin = AllAddins?.FirstOrDefault(i => string.Equals(i.Name, addinName, StringComparison.InvariantCultureIgnoreCase)); 
+                return addin;
+            }
         }
 
         public string ThemeKey => "-theme";

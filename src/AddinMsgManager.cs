@@ -96,7 +96,10 @@ namespace Evritra.Voice.Addin
 
         public bool IsAddinRegistered(string addinName)
         {
-            return !string.IsNullOrEmpty(addinName) && _registeredAddins.ContainsKey(addinName);
+            lock (_registeredAddins)
+            {
+                return !string.IsNullOrEmpty(addinName) && _registeredAddins.ContainsKey(addinName);
+            }
         }
 
         /// <summary>
@@ -291,7 +294,7 @@ namespace Evritra.Voice.Addin
                     Logger.Instance.Info(ClassName, "OnAddinClientMessageEvent", "Skip as can't get addin name.");
                     AddinMsgServer.Instance.ReleaseClientContext(ctx);
                 }
-                else if (!_registeredAddins.ContainsKey(ctx.Name))
+                else if (!IsAddinRegistered(ctx.Name))
                 {
                     Logger.Instance.Info(ClassName, "OnAddinClientMessageEvent", "Skip as addin not registered.");
                     AddinMsgServer.Instance.ReleaseClientContext(ctx);
@@ -347,7 +350,9 @@ namespace Evritra.Voice.Addin
                     {
                         lock (_registeredAddins)
                         {
-                            if (!string.IsNullOrEmpty(ctx.Name) && _registeredAddins.ContainsKey(ctx.Name))
+                            // Only this context's own registration is removed, not a newer one
+                            // under the same name.
+                            if (!string.IsNullOrEmpty(ctx.Name) && _registeredAddins.TryGetValue(ctx.Name, out AddinMsgContext registered) && registered == ctx)
                             {
                                 _registeredAddins.Remove(ctx.Name);
                             }

@@ -10,9 +10,12 @@ namespace Evritra.Voice.Addin
         /// <returns></returns>
         public static bool IsAdministrator()
         {
-            WindowsPrincipal principal = new WindowsPrincipal(WindowsIdentity.GetCurrent());
-            // Besides the built-in Administrators role, 0x200 is also checked as a role RID.
-            return principal.IsInRole(WindowsBuiltInRole.Administrator) || principal.IsInRole(0x200);
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                WindowsPrincipal principal = new WindowsPrincipal(identity);
+                // Besides the built-in Administrators role, 0x200 is also checked as a role RID.
+                return principal.IsInRole(WindowsBuiltInRole.Administrator) || principal.IsInRole(0x200);
+            }
         }
 
         /// <summary>
@@ -21,7 +24,10 @@ namespace Evritra.Voice.Addin
         /// <returns></returns>
         public static bool IsSystem()
         {
-            return WindowsIdentity.GetCurrent().IsSystem;
+            using (WindowsIdentity identity = WindowsIdentity.GetCurrent())
+            {
+                return identity.IsSystem;
+            }
         }
     }
 }

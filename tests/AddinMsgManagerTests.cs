@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Concurrent;
 using System.IO.Pipes;
+using Evritra.Voice.AddinMessage;
 using Evritra.Voice.Utilities.Addin;
 using Xunit;
 
@@ -126,6 +127,12 @@ namespace Evritra.Voice.Addin.Tests
                 Assert.Equal("ClientLogin Echo", NextEvent());
                 Assert.True(_manager.SendMessage("hello", "Echo"));
                 Assert.Equal("0 1 hello", second.NextLine());
+
+                // A disconnect of an older context under the name, arriving late, keeps the new one
+                AddinMsgServer.Instance.ReleaseClientContext(new AddinMsgContext(new NamedPipeServerStream("Stale" + Guid.NewGuid())) { Name = "Echo" });
+                Assert.Equal("ClientLogout Echo", NextEvent());
+                Assert.True(_manager.SendMessage("again", "Echo"));
+                Assert.Equal("0 2 again", second.NextLine());
             }
         }
 

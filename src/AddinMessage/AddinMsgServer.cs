@@ -32,7 +32,8 @@ namespace Evritra.Voice.AddinMessage
         /// </summary>
         public event AddinMsgStateEventHandler AddinMsgStateEvent;
 
-        // Connected clients; also guards the listening pipe and the current run
+        // Connected clients, each until its logout is raised; also guards the listening pipe and the
+        // current run
         private readonly List<AddinMsgContext> _clients = new List<AddinMsgContext>();
         private NamedPipeServerStream _listeningPipe;
 
@@ -81,6 +82,15 @@ namespace Evritra.Voice.AddinMessage
             foreach (var ctx in clients)
             {
                 ReleaseClientContext(ctx);
+            }
+
+            // Clients that other threads are releasing log out before the server ends
+            lock (_clients)
+            {
+                while (_clients.Count > 0)
+                {
+                    Monitor.Wait(_clients);
+                }
             }
             AddinMsgStateEvent?.Invoke(AddinMsgServerState.Server_Endding, null);
         }
@@ -132,11 +142,15 @@ namespace Evritra.Voice.AddinMessage
                     return;
                 }
                 ctx.IsClosed = true;
-                _clients.Remove(ctx);
+                ctx.Pipe.Dispose();
             }
 
-            ctx.Pipe.Dispose();
             AddinMsgStateEvent?.Invoke(AddinMsgServerState.Client_DisConnect, ctx);
+            lock (_clients)
+            {
+                _clients.Remove(ctx);
+                Monitor.PulseAll(_clients);
+            }
         }
 
         private void Listen(object run)
