@@ -52,15 +52,15 @@ namespace Evritra.Voice.Addin
                     }
 
                     // Get name and version of this addin
-                    var dotIndex = fileInfo.Name.IndexOf("_");
+                    var underscoreIndex = fileInfo.Name.IndexOf("_");
 
                     // A file name with no underscore makes IndexOf return -1, Substring throws,
                     // and the catch below logs it; that cab is then never deleted and is retried
                     // on every run.
-                    string name = fileInfo.Name.Substring(0, dotIndex);
+                    string name = fileInfo.Name.Substring(0, underscoreIndex);
                     // Replace removes every ".cab" in the rest of the name, not only the
                     // extension.
-                    string version = fileInfo.Name.Substring(dotIndex + 1).Replace(".cab", "");
+                    string version = fileInfo.Name.Substring(underscoreIndex + 1).Replace(".cab", "");
 
                     // Destination folder 
                     string destFolder = destRootFolder + "\\" + name + "\\" + version;
