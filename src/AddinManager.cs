@@ -223,7 +223,7 @@ namespace Evritra.Voice.Addin
                             }
                             else
                             {
-                                Logger.Instance.Info(ClassName, "GetAllInstalledAddins", "Skip, Addin: '" + addin.Name + "' there is a higher version.");
+                                Logger.Instance.Info(ClassName, nameof(DetectInstalledAddins), "Skip, Addin: '" + addin.Name + "' there is a higher version.");
                             }
                         }
                         else
