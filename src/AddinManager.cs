@@ -332,7 +332,7 @@ namespace Evritra.Voice.Addin
                         // Only add-ins that subscribe to the theme key are told; Launch with
                         // createNewIfNotRunning false starts nothing for an add-in that is not
                         // running.
-                        if((addin?.EventSubscriptions?.FirstOrDefault(e=> string.Equals(e.Key, this.ThemeKey, StringComparison.OrdinalIgnoreCase)))!=null)
+                        if(addin?.EventSubscriptions?.FirstOrDefault(IsThemeSubscription) != null)
                         {
                             AddinLauncher.Launch(addin, this.ThemeKey + " " + _theme, false);
                         }
