@@ -52,9 +52,7 @@ namespace Evritra.Voice.Addin
 
             // The certificate check runs on the exact path that is started below, so no unchecked
             // file is launched from here.
-            bool trusted = CertificateValidator.Instance.CertificateValidate(appExe);
-
-            if (!trusted)
+            if (!CertificateValidator.Instance.CertificateValidate(appExe))
             {
                 Logger.Instance.Info(ClassName, nameof(Launch), "Skip, the addin is not trusted, do nothing.");
                 return AddinLaunchRet.Failed_UntrustExe;
@@ -81,8 +79,7 @@ namespace Evritra.Voice.Addin
         public static bool PathIsRelative(string lpszPath)
         {
             string formattedPath = Regex.Replace(lpszPath.Replace('/', '\\'), @"\\+", @"\");
-            bool isRelative = !Path.GetFullPath(lpszPath).Equals(formattedPath, StringComparison.InvariantCultureIgnoreCase);
-            return isRelative;
+            return !Path.GetFullPath(lpszPath).Equals(formattedPath, StringComparison.InvariantCultureIgnoreCase);
         }
 
         /// <summary>

@@ -154,8 +154,7 @@ namespace Evritra.Voice.Addin
             }
 
             // Launch addin
-            AddinLaunchRet ret = AddinLauncher.Launch(addin, arguments);
-            return ret;
+            return AddinLauncher.Launch(addin, arguments);
         }
 
         public bool IsAddinInstalled(string addinName)
@@ -310,8 +309,7 @@ namespace Evritra.Voice.Addin
             // Get first addin; the lock keeps the install task from changing the list meanwhile
             lock (AllAddins)
             {
-                var addin = AllAddins?.FirstOrDefault(i => string.Equals(i.Name, addinName, StringComparison.InvariantCultureIgnoreCase)); 
-                return addin;
+                return AllAddins?.FirstOrDefault(i => string.Equals(i.Name, addinName, StringComparison.InvariantCultureIgnoreCase));
             }
         }
 

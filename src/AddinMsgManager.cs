@@ -119,8 +119,7 @@ namespace Evritra.Voice.Addin
                 {
                     if (_registeredAddins.ContainsKey(addinName))
                     {
-                        AddinMsgContext ctx = _registeredAddins[addinName];
-                        return AddinMsgServer.Instance.SendMessage(ctx, message, callback);
+                        return AddinMsgServer.Instance.SendMessage(_registeredAddins[addinName], message, callback);
                     }
                 }
                 // An addin that has not registered yet, or was dropped on disconnect, gets false
