@@ -345,7 +345,7 @@ namespace Evritra.Voice.Addin
                 case AddinMsgServerState.Client_DisConnect:
                     // Logout is raised for any context, even one with no name or one never
                     // registered, with ctx.Name possibly null.
-                    if ((data is AddinMsgContext ctx) && ctx != null)
+                    if (data is AddinMsgContext ctx)
                     {
                         lock (_registeredAddins)
                         {
