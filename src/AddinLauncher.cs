@@ -166,7 +166,7 @@ namespace Evritra.Voice.Addin
             // Process by name; paths match in any case, and a process whose main module can't be
             // read (another user's or session's) is not this instance
             var processes = Process.GetProcessesByName(processName);
-            var processInstance = processes?.FirstOrDefault(p =>
+            var processInstance = processes.FirstOrDefault(p =>
             {
                 try
                 {
